@@ -26,8 +26,8 @@ namespace PDF_Build
         static private string buffer;
         static private char[] abuffer;
         /// <summary>
-        /// Searched by substring in getCommand, so any fragment of this string counts as a command,
-        /// not only whole tags.
+        /// Searched by substring in getCommand, so any fragment of this string that starts with
+        /// '&lt;' counts as a command, not only whole tags.
         /// </summary>
         static private string commands = "<font<goto<write<img<line<br<np<page";
         static private float PosX = 0;
@@ -244,6 +244,7 @@ namespace PDF_Build
             if (!parameters.TryGetValue("length", out lengthStr))
             {
                 g.WriteLog("No length supplied " + phrase);
+                canvas.RestoreState();
                 return;
             }
 
@@ -251,6 +252,7 @@ namespace PDF_Build
             if (!float.TryParse(lengthStr, out length))
             {
                 g.WriteLog("No length supplied " + phrase);
+                canvas.RestoreState();
                 return;
             }
             length = Utilities.MillimetersToPoints(length / 10.0f);
@@ -351,7 +353,7 @@ namespace PDF_Build
             {
                 if (!float.TryParse(trstr, out tr))
                 {
-                    tr = 0;
+                    tr = 1;
                     trstr = "1";
                 }
             }
@@ -472,7 +474,7 @@ namespace PDF_Build
             mLeft = Utilities.MillimetersToPoints(mLeft / 10.0f);
             if (!float.TryParse(rm_str, out mRight))
             {
-                g.WriteLog("Could not parse left margin. Using 0");
+                g.WriteLog("Could not parse right margin. Using 0");
                 mRight = 0;
             }
             // mRight holds an absolute x coordinate, document.Right less the margin, not a margin
@@ -485,9 +487,9 @@ namespace PDF_Build
             catch (Exception err)
             {
                 g.WriteLog("Error creating output file " + err.Message);
-                // If the output cannot be created, the process ends here with exit code 1 instead
-                // of returning to Main.
-                Environment.Exit(1);
+                // If the output cannot be created, the process ends here with exit code 1101
+                // instead of returning to Main.
+                Environment.Exit(1101);
             }
             writer = PdfWriter.GetInstance(document, fs);
             writer.CompressionLevel = 0;
@@ -620,9 +622,8 @@ namespace PDF_Build
                 {
                     case "left":
 
-                        // Left and right columns hang below PosY, from PosY − 1.5 × size up to
-                        // PosY, which at size 12 is an 18 pt band. The centred case below uses the
-                        // band from PosY up to PosY + 1.5 × size.
+                        // Columns hang below PosY, from PosY − 1.5 × size up to PosY, which at
+                        // size 12 is an 18 pt band.
                         ct.SetSimpleColumn(PosX, PosY - Convert.ToSingle(fontsize) * 1.5f, PosX + width, PosY, 18, (int)Element.ALIGN_LEFT);
                         ct.AddElement(paragraph1);
                         PosX = PosX + width;
@@ -636,7 +637,7 @@ namespace PDF_Build
                     case "center":
                     case "centre":
                         paragraph1.Alignment = (int)Element.ALIGN_CENTER;
-                        ct.SetSimpleColumn(PosX, PosY, PosX + width, PosY + Convert.ToSingle(fontsize) * 1.5f, 0, (int)Element.ALIGN_CENTER);
+                        ct.SetSimpleColumn(PosX, PosY - Convert.ToSingle(fontsize) * 1.5f, PosX + width, PosY, 0, (int)Element.ALIGN_CENTER);
                         ct.AddElement(paragraph1);
                         PosX = PosX + width;
                         break;
@@ -764,7 +765,7 @@ namespace PDF_Build
                             break;
                         default:
                             g.WriteLog("Font not supported " + str_face);
-                            return;
+                            break;
                     }
                     bf = fonts[str_face];
                 }
@@ -897,10 +898,10 @@ namespace PDF_Build
             return parameters;
         }
         /// <summary>
-        /// Returns the first word (up to a space or '&gt;') in lower case when it occurs anywhere
-        /// in commands, and otherwise "string" so the phrase is drawn as text. A phrase with no
-        /// space or '&gt;' at all is always "string". Because the match is by substring, "&lt;n" is
-        /// accepted and handled as its own command.
+        /// Returns the first word (up to a space or '&gt;') in lower case when it starts with '&lt;'
+        /// and occurs anywhere in commands, and otherwise "string" so the phrase is drawn as text.
+        /// A phrase with no space or '&gt;' at all is always "string". Because the match is by
+        /// substring, "&lt;n" is accepted and handled as its own command.
         /// </summary>
         static private string getCommand(string phrase)
         {
@@ -920,7 +921,7 @@ namespace PDF_Build
             // case in Main and is skipped.
             if (s.Length == 0)
                 return "null";
-            if (commands.IndexOf(s.ToLower()) == -1)
+            if ((s[0] != '<') || (commands.IndexOf(s.ToLower()) == -1))
                 return "string";
             return s.ToLower();
         }
