@@ -191,7 +191,7 @@ namespace PDF_Build
                     // written into the PDF, and the run still ends with Success and status 1.
                     document.Add(new Paragraph("Error in document " + err.Message));
                 }
-                if (writer.PageNumber == 0)
+                if ((writer.PageNumber == 1) && (canvas.InternalBuffer.Size == 0))
                     document.Add(new Paragraph("This document has no content"));
             }
             catch (Exception err)
@@ -560,8 +560,8 @@ namespace PDF_Build
             // horizontally by width, whatever the angle.
             if (rotation != 0)
             {
-                canvas.MoveText(PosX, PosY);
                 canvas.BeginText();
+                canvas.MoveText(PosX, PosY);
                 switch (str_align.ToLower())
                 {
                     case "left":

@@ -66,6 +66,8 @@ namespace PDF_Build.Tests
             Assert.Equal(595, reader.GetPageSizeWithRotation(1).Height, 0);
             Assert.Contains("1 0 0 1 42.52 36 Tm\n(Next)Tj", Page(1));
             Assert.Contains("Could not parse right margin", File.ReadAllText(Path.Combine(dir, "pdf-build.txt")));
+            Assert.Equal(1, Run("<page>"));
+            Assert.Contains("(This document has no content)Tj", Page(1));
         }
 
         [Fact]
@@ -91,7 +93,7 @@ namespace PDF_Build.Tests
         [Fact]
         public void WriteAlignsFieldsOnOneBaselineCutsAndCentresOnThePage()
         {
-            Assert.Equal(1, Run("<goto x=100 y=1500><font size=20 color=#><write text=L align=left width=300><write text=C align=centre width=300><write text=R align=right width=300><write text=Truncated width=100><write text=Mid align=page-centre>"));
+            Assert.Equal(1, Run("<goto x=100 y=1500><font size=20 color=#><write text=L align=left width=300><write text=C align=centre width=300><write text=R align=right width=300><write text=Truncated width=100><write text=Mid align=page-centre><font size=20 color=# angle=90><write text=Up>"));
             string page = Page(1);
             Assert.Contains("1 0 0 1 28.35 425.2 Tm\n/F1 20 Tf\n0 0 0 rg\n(L)Tj", page);
             Assert.Contains("1 0 0 1 148.69 425.2 Tm\n/F1 20 Tf\n0 0 0 rg\n(C)Tj", page);
@@ -99,6 +101,8 @@ namespace PDF_Build.Tests
             Assert.Contains("(Tr)Tj", page);
             // (595.28 - width of "Mid" at size 20) / 2
             Assert.Contains("1 0 0 1 281.39 425.2 Tm\n(Mid)Tj", page);
+            // Rotated text moves inside its text object.
+            Assert.Matches(@"BT\n[\d.]+ 425.2 Td\n.* 425.2 Tm\n\(Up\)Tj", page);
         }
 
         [Fact]
