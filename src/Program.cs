@@ -1,16 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using System.IO;
 
-using iTextSharp;
 using System.Drawing;
 using AppG = Library.G;
 
 using iTextSharp.text;
 using iTextSharp.text.pdf;
-
-using System.Data.SqlClient;
 
 namespace PDF_Build
 {
@@ -101,7 +97,6 @@ namespace PDF_Build
                 }
                 FontFactory.RegisterDirectory(@"C:\WINDOWS\Fonts");
 
-                StringBuilder sb = new StringBuilder();
                 List<string> commandlist;
                 fonts = new Dictionary<string, BaseFont>();
                 // Loaded up front so that setFont's fallback to fonts["arial"] always finds an
@@ -617,7 +612,6 @@ namespace PDF_Build
                 }
                 Paragraph paragraph1 = new Paragraph(s, font);
                 paragraph1.Leading = 0;
-                float lineheight = bf.GetAscentPoint(str_text, Convert.ToSingle(fontsize)) - bf.GetDescentPoint(str_text, Convert.ToSingle(fontsize));
                 switch (str_align.ToLower())
                 {
                     case "left":
@@ -645,7 +639,7 @@ namespace PDF_Build
                         g.WriteLog("No such alignment " + str_align);
                         return;
                 }
-                int go = ct.Go();
+                ct.Go();
             }
         }
         /// <summary>
