@@ -31,7 +31,7 @@ namespace PDF_Build
         static private float mLeft = 0;
         static private float mRight = 0;
         static private float rotation = 0;
-        static private iTextSharp.text.pdf.PdfContentByte canvas;
+        static private PdfContentByte canvas;
         static private Dictionary<string, BaseFont> fonts;
         static private Document document;
         static private FileStream fs;
@@ -261,7 +261,7 @@ namespace PDF_Build
                 angle = 0;
             float x = PosX;
             float y = PosY;
-            double angle2 = 3.141592653589793 * Convert.ToDouble(angle) / 180; // Math.PI
+            double radians = Math.PI * angle / 180;
             // The four right angles are set exactly, which avoids the small residue Math.Cos and
             // Math.Sin leave there. Because y is subtracted, 90 runs toward smaller y and 270
             // toward larger y. For example, angle 30 with length 100 (28.35 pt) moves x by +24.55
@@ -281,8 +281,8 @@ namespace PDF_Build
                     y = PosY + length;
                     break;
                 default:
-                    x = x + (length * (Convert.ToSingle(Math.Cos(angle2))));
-                    y = y - (length * (Convert.ToSingle(Math.Sin(angle2))));
+                    x = x + (length * (Convert.ToSingle(Math.Cos(radians))));
+                    y = y - (length * (Convert.ToSingle(Math.Sin(radians))));
                     break;
             }
 
@@ -444,10 +444,7 @@ namespace PDF_Build
                 str_orientation = "portrait";
             if (str_orientation == "landscape")
             {
-                iTextSharp.text.Rectangle rt = PageSize.A4;
-                iTextSharp.text.Rectangle rt_rotated = rt.Rotate();
-
-                document = new Document(rt_rotated);
+                document = new Document(PageSize.A4.Rotate());
             }
             else
                 document = new Document(PageSize.A4);
@@ -618,20 +615,20 @@ namespace PDF_Build
 
                         // Columns hang below PosY, from PosY − 1.5 × size up to PosY, which at
                         // size 12 is an 18 pt band.
-                        ct.SetSimpleColumn(PosX, PosY - Convert.ToSingle(fontsize) * 1.5f, PosX + width, PosY, 18, (int)Element.ALIGN_LEFT);
+                        ct.SetSimpleColumn(PosX, PosY - Convert.ToSingle(fontsize) * 1.5f, PosX + width, PosY, 18, Element.ALIGN_LEFT);
                         ct.AddElement(paragraph1);
                         PosX = PosX + width;
                         break;
                     case "right":
-                        paragraph1.Alignment = (int)Element.ALIGN_RIGHT;
-                        ct.SetSimpleColumn(PosX, PosY - Convert.ToSingle(fontsize) * 1.5f, PosX + width, PosY, 18, (int)Element.ALIGN_RIGHT);
+                        paragraph1.Alignment = Element.ALIGN_RIGHT;
+                        ct.SetSimpleColumn(PosX, PosY - Convert.ToSingle(fontsize) * 1.5f, PosX + width, PosY, 18, Element.ALIGN_RIGHT);
                         ct.AddElement(paragraph1);
                         PosX = PosX + width;
                         break;
                     case "center":
                     case "centre":
-                        paragraph1.Alignment = (int)Element.ALIGN_CENTER;
-                        ct.SetSimpleColumn(PosX, PosY - Convert.ToSingle(fontsize) * 1.5f, PosX + width, PosY, 0, (int)Element.ALIGN_CENTER);
+                        paragraph1.Alignment = Element.ALIGN_CENTER;
+                        ct.SetSimpleColumn(PosX, PosY - Convert.ToSingle(fontsize) * 1.5f, PosX + width, PosY, 0, Element.ALIGN_CENTER);
                         ct.AddElement(paragraph1);
                         PosX = PosX + width;
                         break;
