@@ -57,30 +57,30 @@ namespace PDF_Build
         {
             try
             {
-                Dictionary<string, string> sqlParameters;
-                sqlParameters = AppG.getParameters(args, parameters);
+                Dictionary<string, string> arguments;
+                arguments = AppG.getParameters(args, parameters);
                 string path = AppG.getExecutablePath();
-                if (sqlParameters.ContainsKey("path"))
-                    path = sqlParameters["path"];
+                if (arguments.ContainsKey("path"))
+                    path = arguments["path"];
                 // Makes sure the path ends with a separator before it is passed on.
                 if (!path.EndsWith(@"\"))
                     path += @"\";
                 g = new AppG("satin-pdf-build", "pdf-build.txt", path);
 
-                g.write_header("", sqlParameters);
+                g.write_header("", arguments);
 
-                if (!sqlParameters.ContainsKey("command"))
+                if (!arguments.ContainsKey("command"))
                 {
                     g.WriteLog("command file required");
                     return 500;
                 }
-                instructions = sqlParameters["command"];
-                if (!sqlParameters.ContainsKey("output"))
+                instructions = arguments["command"];
+                if (!arguments.ContainsKey("output"))
                 {
                     g.WriteLog("output file name required");
                     return 500;
                 }
-                pdffile = sqlParameters["output"];
+                pdffile = arguments["output"];
 
                 try
                 {
@@ -216,13 +216,13 @@ namespace PDF_Build
 
             // colour must be '#' followed by six hex digits, and the default is white. A shorter
             // or non-hex string throws and, through Main's catch, ends the command run.
-            int r = Convert.ToInt32(colstr.Substring(1, 2), 16);
+            int red = Convert.ToInt32(colstr.Substring(1, 2), 16);
             int green = Convert.ToInt32(colstr.Substring(3, 2), 16);
-            int b = Convert.ToInt32(colstr.Substring(5, 2), 16);
+            int blue = Convert.ToInt32(colstr.Substring(5, 2), 16);
 
             canvas.SaveState();
 
-            BaseColor color = new BaseColor(r, green, b);
+            BaseColor color = new BaseColor(red, green, blue);
             canvas.SetColorStroke(color);
 
             string widthstr;
@@ -303,17 +303,17 @@ namespace PDF_Build
         /// </summary>
         private static void doImage(string phrase)
         {
-            Dictionary<string, string> sqlParameters;
+            Dictionary<string, string> parameters;
             string srcStr;
-            sqlParameters = getParameters(phrase);
-            if (!sqlParameters.TryGetValue("src", out srcStr))
+            parameters = getParameters(phrase);
+            if (!parameters.TryGetValue("src", out srcStr))
             {
                 g.WriteLog("img tag has no src parameter");
                 return;
             }
             string widthStr = "0";
             float width = 0;
-            if (!sqlParameters.TryGetValue("width", out widthStr))
+            if (!parameters.TryGetValue("width", out widthStr))
             {
                 widthStr = "0";
             }
@@ -327,7 +327,7 @@ namespace PDF_Build
             }
             string heightStr = "0";
             float height = 0;
-            if (!sqlParameters.TryGetValue("height", out heightStr))
+            if (!parameters.TryGetValue("height", out heightStr))
             {
                 heightStr = "0";
             }
@@ -342,7 +342,7 @@ namespace PDF_Build
 
             string trstr = "1";
             float tr = 1;
-            if (!sqlParameters.TryGetValue("transparency", out trstr))
+            if (!parameters.TryGetValue("transparency", out trstr))
                 trstr = "1";
             else
             {
@@ -405,7 +405,7 @@ namespace PDF_Build
             base_image.ScaleAbsolute(width, height);
 
             string align;
-            if (sqlParameters.TryGetValue("align", out align))
+            if (parameters.TryGetValue("align", out align))
             {
                 if (align.ToLower() == "page-centre")
                 {
@@ -418,10 +418,10 @@ namespace PDF_Build
 
             canvas.SaveState();
             /* set transparency */
-            PdfGState gs1 = new PdfGState();
+            PdfGState gState = new PdfGState();
             // The opacity applies only inside this saved state: 1 is opaque and 0 is invisible.
-            gs1.FillOpacity = tr;
-            canvas.SetGState(gs1);
+            gState.FillOpacity = tr;
+            canvas.SetGState(gState);
             canvas.AddImage(base_image);
             canvas.RestoreState();
         }
@@ -607,8 +607,8 @@ namespace PDF_Build
                     s = s.Substring(0, s.Length - 1);
                     actSize = canvas.GetEffectiveStringWidth(s, false);
                 }
-                Paragraph paragraph1 = new Paragraph(s, font);
-                paragraph1.Leading = 0;
+                Paragraph paragraph = new Paragraph(s, font);
+                paragraph.Leading = 0;
                 switch (str_align.ToLower())
                 {
                     case "left":
@@ -616,20 +616,20 @@ namespace PDF_Build
                         // Columns hang below PosY, from PosY − 1.5 × size up to PosY, which at
                         // size 12 is an 18 pt band.
                         ct.SetSimpleColumn(PosX, PosY - Convert.ToSingle(fontsize) * 1.5f, PosX + width, PosY, 18, Element.ALIGN_LEFT);
-                        ct.AddElement(paragraph1);
+                        ct.AddElement(paragraph);
                         PosX = PosX + width;
                         break;
                     case "right":
-                        paragraph1.Alignment = Element.ALIGN_RIGHT;
+                        paragraph.Alignment = Element.ALIGN_RIGHT;
                         ct.SetSimpleColumn(PosX, PosY - Convert.ToSingle(fontsize) * 1.5f, PosX + width, PosY, 18, Element.ALIGN_RIGHT);
-                        ct.AddElement(paragraph1);
+                        ct.AddElement(paragraph);
                         PosX = PosX + width;
                         break;
                     case "center":
                     case "centre":
-                        paragraph1.Alignment = Element.ALIGN_CENTER;
+                        paragraph.Alignment = Element.ALIGN_CENTER;
                         ct.SetSimpleColumn(PosX, PosY - Convert.ToSingle(fontsize) * 1.5f, PosX + width, PosY, 0, Element.ALIGN_CENTER);
-                        ct.AddElement(paragraph1);
+                        ct.AddElement(paragraph);
                         PosX = PosX + width;
                         break;
                     default:
@@ -776,20 +776,20 @@ namespace PDF_Build
             // A bare "#" means black. Without a color parameter the colour is white.
             if (col_str == "#")
                 col_str = "#000000";
-            int r = 0;
+            int red = 0;
             int green = 0;
-            int b = 0;
+            int blue = 0;
             try
             {
-                r = Convert.ToInt32(col_str.Substring(1, 2), 16);
+                red = Convert.ToInt32(col_str.Substring(1, 2), 16);
                 green = Convert.ToInt32(col_str.Substring(3, 2), 16);
-                b = Convert.ToInt32(col_str.Substring(5, 2), 16);
+                blue = Convert.ToInt32(col_str.Substring(5, 2), 16);
             }
             catch
             {
                 g.WriteLog("Error in colour string " + col_str + " using black ");
             }
-            bc = new BaseColor(r, green, b);
+            bc = new BaseColor(red, green, blue);
             string angle_str;
             angle_str = "";
             if (!parameters.TryGetValue("angle", out angle_str))
